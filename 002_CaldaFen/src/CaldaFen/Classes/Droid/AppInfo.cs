@@ -1,0 +1,49 @@
+using AndroidX.Core.Content.PM;
+using Android.Content.PM;
+using Xamarin.Forms;
+using CaldaFen;
+using Android.Content;
+using Android.App;
+using CaldaFen.Interfaces;
+
+namespace CaldaFen.Classes.Droid
+{
+	public class AppInfo : IAppInfo
+	{
+		private PackageInfo _appInfo;
+
+		public AppInfo()
+        {
+			Context context = Android.App.Application.Context;
+
+			_appInfo = context.PackageManager.GetPackageInfo(context.PackageName, 0);
+		}
+
+		public string BuildNumber
+		{
+			get { return PackageInfoCompat.GetLongVersionCode(_appInfo).ToString(); }
+		}
+
+		public string VersionNumber
+		{
+			get { return _appInfo.VersionName;  }
+		}
+
+        public VersionInfo VersionInfo
+        {
+            get { 
+				string[] VersionChunks = _appInfo.VersionName.Trim().Split('.');
+
+				int FirstIndexOfNonDigit = VersionChunks[2].LastIndexOfAny("0123456789".ToCharArray());
+
+                return new VersionInfo { 
+					Major = long.Parse(VersionChunks[0]),
+					Minor = long.Parse(VersionChunks[1]),
+					Patch = long.Parse(VersionChunks[2].Substring(0, FirstIndexOfNonDigit + 1)),
+					Build = PackageInfoCompat.GetLongVersionCode(_appInfo),
+					Channel = "",
+				};
+			}
+		}
+	}
+}
