@@ -309,7 +309,7 @@ Dortanex Tools: {platformTools.PlatformToolsID}
 
             Device.BeginInvokeOnMainThread(async () => {
                 IPlatformTools platformTools = (Application.Current as App).PlatformTools;
-                string installedVersion = platformTools.AppInfo.VersionInfo;
+                string installedVersion = platformTools.AppInfo.VersionInfo.ToString();
                 VersionInfo version = await platformTools.GetUpdateVersionInfo();
                 string message =
                     $@"

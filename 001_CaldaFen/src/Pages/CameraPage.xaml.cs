@@ -63,7 +63,7 @@ namespace CaldaFen.Pages
 
             // Only Android shots are turned upright; other platforms keep the camera's bytes as
             // they are.
-            if (platformTools.CurrentPlatformName == Enums.CurrentPlatformName.Android)
+            if (platformTools.CurrentPlatformName == Interfaces.PlatformName.Android)
             {
                 this.Images.Add(Rotate(e.ImageData, e.Rotation));
             }

@@ -41,11 +41,11 @@ namespace CaldaFen.Pages
             ServerName.Text = LoadSingleSetting(aes, serverKey, "0.0.0.0");
             ServerPort.Text = LoadSingleSetting(aes, portKey, "443");
             Protocol.SelectedItem = LoadSingleSetting(aes, protocolKey, "HTTPS");
-            Channel.SelectedItem = LoadSingleSetting(aes, channelKey, "Release");
-
             Channel.ItemsSource = new List<string>() {
                 "Release"
             };
+            // Selected after each new list, since replacing the list clears the selection.
+            Channel.SelectedItem = LoadSingleSetting(aes, channelKey, "Release");
 
             // The flag is cleared and Save disabled in one step, before the await below, so only
             // the user's own edits enable Save.
@@ -56,7 +56,10 @@ namespace CaldaFen.Pages
             // A null result keeps the single Release entry set above.
             if (channels != null)
             {
+                Loading = true;
                 Channel.ItemsSource = channels.ConvertAll(c => c.Name);
+                Channel.SelectedItem = LoadSingleSetting(aes, channelKey, "Release");
+                Loading = false;
             }
         }
 
@@ -73,7 +76,7 @@ namespace CaldaFen.Pages
 
         public static byte[] AesKey { get => Encoding.UTF8.GetBytes( "AES_KEY_PLACEHOLDER_32_BYTES_XXX"); }
 
-        public static byte[] AesIV { get => Encoding.UTF8.GetBytes( "^\"ôbì\bý\nq¦!Øn\u0001,bK\u000b"); }
+        public static byte[] AesIV { get => Encoding.UTF8.GetBytes( "^\"ôbì\bý\nq¦!Øn\u0001,bK\u000b")[..16]; }
 
         /// <summary>
         /// Builds its own Aes from the same key and IV, so values stay readable by the page's own

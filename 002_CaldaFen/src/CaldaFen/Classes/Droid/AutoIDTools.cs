@@ -15,7 +15,7 @@ namespace CaldaFen.Classes.Droid
         /// <summary>
         /// Indicates the specific PlatformToolsID associated with this instance
         /// </summary>
-        public override PlatformToolsID PlatformToolsID => PlatformToolsID.AutoID;
+        public override PlatformToolsID PlatformToolsID => PlatformToolsID.AUTOID;
 
         /// <summary>
         /// Indicates whether or not this instance is currently registered to receive scan events
