@@ -175,6 +175,8 @@ namespace Xamarin.Forms.Platform.Android
             application?.SendSleep();
         }
 
+        protected override void OnDestroy() => MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
+
         public override void OnBackPressed()
         {
             if (!(Application.Current?.MainPage?.SendBackButtonPressed() ?? false))

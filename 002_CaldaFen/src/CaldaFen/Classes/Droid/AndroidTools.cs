@@ -161,10 +161,10 @@ namespace CaldaFen.Classes.Droid
             // Download the channel information and get the channel name that we're interested in; if none is set, use the release channel
             List<VersionChannel> versionChannels = await GetVersionChannels();
             string channelName = SettingsPage.LoadSingleSetting("Channel", "Release");
-            string channelURL = versionChannels.Find(c => c.Name.Equals(channelName)).Version;
+            string channelURL = versionChannels.Find(c => c.Name.Equals(channelName))?.Version;
 
-            // Now download the version manifest for that channel
-            string versionManifest = await DownloadFileAsString(channelURL);
+            // Now download the version manifest for that channel, if the server still lists it
+            string versionManifest = channelURL == null ? null : await DownloadFileAsString(channelURL);
 
             // Return it, if the version info download succeeded
             if (!String.IsNullOrEmpty(versionManifest))
