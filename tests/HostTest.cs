@@ -89,11 +89,13 @@ namespace CaldaFen.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             var http = new HttpListener();
-            http.Prefixes.Add($"http://127.0.0.1:{port}/");
+            http.Prefixes.Add($"http://*:{port}/");
             http.Start();
             Task.Run(async () => {
                 while (true) {
                     HttpListenerContext context = await http.GetContextAsync();
+                    if (context.Request.Url.AbsolutePath == "/slow")
+                        await Task.Delay(300);
                     byte[] page = Encoding.UTF8.GetBytes($"<html>{context.Request.Url.AbsolutePath}</html>");
                     await context.Response.OutputStream.WriteAsync(page);
                     context.Response.Close();

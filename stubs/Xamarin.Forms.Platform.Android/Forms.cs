@@ -188,6 +188,7 @@ namespace Xamarin.Forms.Platform.Android
     public class WebViewRenderer
     {
         static readonly Dictionary<WebView, WebViewRenderer> renderers = new Dictionary<WebView, WebViewRenderer>();
+        bool ignoreSource;
 
         public WebViewRenderer(Context context) => Context = context;
 
@@ -219,6 +220,10 @@ namespace Xamarin.Forms.Platform.Android
                 return !args.Cancel;
             };
             Control.Finished = (url, success) => {
+                // The element's Source follows the page shown, without loading it again.
+                ignoreSource = true;
+                ((IElementController)element).SetValueFromRenderer(WebView.SourceProperty, new UrlWebViewSource { Url = url });
+                ignoreSource = false;
                 controller.CanGoBack = Control.CanGoBack();
                 controller.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url,
                     success ? WebNavigationResult.Success : WebNavigationResult.Failure));
@@ -231,7 +236,7 @@ namespace Xamarin.Forms.Platform.Android
             controller.ReloadRequested += (s, e) => Control.Reload();
             controller.GoBackRequested += (s, e) => Control.GoBack();
             element.PropertyChanged += (s, e) => {
-                if (e.PropertyName == WebView.SourceProperty.PropertyName)
+                if (e.PropertyName == WebView.SourceProperty.PropertyName && !ignoreSource)
                     Load();
             };
             Load();
