@@ -63,6 +63,20 @@ namespace CaldaFen.Tests
             return Take();
         }
 
+        /// <summary>Lets the app run until it has printed the text, or for five seconds.</summary>
+        protected string Until(string text)
+        {
+            string seen = "";
+            Until(() => (seen += Take()).Contains(text));
+            return seen;
+        }
+
+        protected void Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 50 && !condition(); i++)
+                Host.Settle(100, 100);
+        }
+
         protected string Take()
         {
             lock (output) {
