@@ -63,10 +63,10 @@ namespace CaldaFen.Tests
             return Take();
         }
 
-        /// <summary>Lets the app run until it has printed the text, or for five seconds.</summary>
-        protected string Until(string text)
+        /// <summary>Runs the command, then lets the app run until it has printed the text, or for five seconds.</summary>
+        protected string RunUntil(string command, string text)
         {
-            string seen = "";
+            string seen = Run(command);
             Until(() => (seen += Take()).Contains(text));
             return seen;
         }
@@ -74,7 +74,7 @@ namespace CaldaFen.Tests
         protected void Until(Func<bool> condition)
         {
             for (int i = 0; i < 50 && !condition(); i++)
-                Host.Settle(100, 100);
+                Host.Pump(100);
         }
 
         protected string Take()

@@ -52,8 +52,8 @@ namespace CaldaFen.Tests
 
             Assert.Equal("Beta", SettingsPage.LoadSingleSetting("Channel", ""));
             Until(() => Shown<ImageButton>("updateAvailable").IsVisible);
-            Assert.Contains("Installed: 1.0.0 Build 1  | Latest: 1.1.0 Build 7", Until("alert: Dortanex Scanner Update") + Run("tap updateAvailable"));
-            Assert.Contains("browser: https://app-updates.example/Beta/com.example.scannerapp-Signed.apk", Run("answer Download") + Until("browser:"));
+            Assert.Contains("Installed: 1.0.0 Build 1  | Latest: 1.1.0 Build 7", RunUntil("tap updateAvailable", "alert: Dortanex Scanner Update"));
+            Assert.Contains("browser: https://app-updates.example/Beta/com.example.scannerapp-Signed.apk", RunUntil("answer Download", "browser:"));
         }
 
         [Fact]
@@ -72,14 +72,12 @@ namespace CaldaFen.Tests
             Publish("{\"Channels\":[{\"Name\":\"Beta\",\"Global\":true}]}");
             Start(server: "127.0.0.1", channel: "Beta");
             Until(() => Shown<ImageButton>("updateAvailable").IsVisible);
-            Run("tap updateAvailable");
-            Until("alert: Dortanex Scanner Update");
+            RunUntil("tap updateAvailable", "alert: Dortanex Scanner Update");
 
-            Assert.DoesNotContain("browser:", Run("answer Not now") + Until("browser:"));
+            Assert.DoesNotContain("browser:", Run("answer Not now", "wait 500"));
             WriteUpdate(Channels, "{\"Channels\":[{\"Name\":\"Release\",\"Global\":true}]}");
-            Run("tap updateAvailable");
-            Until("alert: Dortanex Scanner Update");
-            Assert.Contains("alert: Error | No such channel \"Beta\" exists", Run("answer Download") + Until("alert: Error"));
+            RunUntil("tap updateAvailable", "alert: Dortanex Scanner Update");
+            Assert.Contains("alert: Error | No such channel \"Beta\" exists", RunUntil("answer Download", "alert: Error"));
         }
     }
 }

@@ -50,6 +50,13 @@ namespace Launcher
                     return;
         }
 
+        /// <summary>Runs main-thread work for the given time.</summary>
+        public void Pump(int ms)
+        {
+            for (DateTime end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end;)
+                Looper.RunOne(10);
+        }
+
         /// <summary>Reads commands from input until quit or its end, pumping the main thread meanwhile.</summary>
         public void Run(TextReader input)
         {
@@ -128,7 +135,7 @@ namespace Launcher
                     stopped = false;
                     break;
                 case "wait":
-                    Settle(int.TryParse(arg(1), out int ms) ? ms : 0, ms);
+                    Pump(int.TryParse(arg(1), out int ms) ? ms : 0);
                     break;
                 case "quit":
                     Command("pause");

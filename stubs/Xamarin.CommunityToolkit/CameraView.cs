@@ -38,13 +38,13 @@ namespace Xamarin.CommunityToolkit.UI.Views
     {
         public CameraView()
         {
-            // The camera opens when its page appears; it is available only when it sees an image.
+            // The camera opens once its page has appeared; it is available only when it sees an image.
             Application.Current.PageAppearing += (s, page) => {
                 Element e = this;
                 while (e != null && e != page)
                     e = e.Parent;
                 if (e != null)
-                    OnAvailable?.Invoke(this, Android.HostDevice.CameraImage != null);
+                    Device.BeginInvokeOnMainThread(() => OnAvailable?.Invoke(this, Android.HostDevice.CameraImage != null));
             };
         }
 
