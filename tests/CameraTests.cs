@@ -100,7 +100,6 @@ namespace CaldaFen.Tests
         [Fact]
         public void TheCameraResolutionMatchesTheDisplaysShapeAndHeight()
         {
-            Start(server: "127.0.0.1");
             var tools = new GenericTools();
             CameraResolution Resolution(int width, int height) => new CameraResolution { Width = width, Height = height };
             var wide = Resolution(1920, 1080);

@@ -94,17 +94,6 @@ namespace Android.OS
         }
 
         public override void Post(SendOrPostCallback d, object state) => Post(() => d(state));
-
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            if (Thread.CurrentThread == Thread)
-                d(state);
-            else
-                using (ManualResetEventSlim done = new ManualResetEventSlim()) {
-                    Post(() => { d(state); done.Set(); });
-                    done.Wait();
-                }
-        }
     }
 }
 

@@ -14,9 +14,6 @@ namespace CaldaFen.Classes.Resources
 
         public object ProvideValue(IServiceProvider serviceProvider)
         {
-            if (Source == null)
-                return null;
-
             return ImageSource.FromResource(Source, typeof(ImageResourceExtension).Assembly);
         }
     }
