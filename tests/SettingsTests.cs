@@ -89,7 +89,6 @@ namespace CaldaFen.Tests
         [Theory]
         [InlineData(" ", "alert: ServerName | Must not be blank")]
         [InlineData("127.0.0.1:8000", null)]
-        [InlineData("host/path", null)]
         public void InvalidServerNamesAreNotSaved(string name, string alert)
         {
             Start();

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -56,7 +55,7 @@ namespace Xamarin.Forms
             public string RuntimePlatform => Device.Android;
 
             public void BeginInvokeOnMainThread(Action action) => Looper.Post(action);
-            public Ticker CreateTicker() => new MainThreadTicker();
+            public Ticker CreateTicker() => throw new NotSupportedException();
             public System.Reflection.Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
             public string GetHash(string input) => GetMD5Hash(input);
             public string GetMD5Hash(string input) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(input))).ToLower();
@@ -64,31 +63,13 @@ namespace Xamarin.Forms
                 NamedSize.Micro => 10, NamedSize.Small => 12, NamedSize.Large => 22, _ => 14
             };
             public Color GetNamedColor(string name) => Color.Default;
-            public Task<System.IO.Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => new HttpClient().GetStreamAsync(uri, cancellationToken);
+            public Task<System.IO.Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
             public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
-            public void OpenUriAction(Uri uri) => Console.WriteLine($"browser: {uri}");
+            public void OpenUriAction(Uri uri) => throw new NotSupportedException();
             public void QuitApplication() { }
             public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) =>
                 new SizeRequest(new Size(Math.Max(view.WidthRequest, 0), Math.Max(view.HeightRequest, 0)));
-
-            public void StartTimer(TimeSpan interval, Func<bool> callback)
-            {
-                Timer timer = null;
-                timer = new Timer(_ => Looper.Post(() => {
-                    if (!callback())
-                        timer.Dispose();
-                }), null, interval, interval);
-            }
-        }
-
-        class MainThreadTicker : Ticker
-        {
-            Timer timer;
-
-            protected override void EnableTimer() =>
-                timer = new Timer(_ => Looper.Post(() => SendSignals()), null, 16, 16);
-
-            protected override void DisableTimer() => timer?.Dispose();
+            public void StartTimer(TimeSpan interval, Func<bool> callback) => throw new NotSupportedException();
         }
     }
 }
