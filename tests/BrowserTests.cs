@@ -47,6 +47,7 @@ namespace CaldaFen.Tests
             Start(server: "127.0.0.1");
 
             Assert.Contains("webview: stayed, not loading http://other.example/", Run("navigate http://other.example/"));
+            Assert.Contains("webview: stayed, not loading data:text/html,hi", Run("navigate data:text/html,hi"));
             Run("tap settingsButton", "type ServerName localhost", "tap SaveButton");
             Assert.Contains($"webview: loaded {Home} 403 Browsing to external hosts is forbidden", Run("tap reloadButton"));
             Assert.Contains($"webview: loaded http://localhost:{WebPort} 200", Run("tap homeButton"));

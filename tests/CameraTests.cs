@@ -61,6 +61,7 @@ namespace CaldaFen.Tests
 
             Assert.Contains("sound: ShutterClick", Run("tap snapshot"));
             HostDevice.NotificationVolume = 0;
+            HostDevice.CameraRotation = 0;
             Assert.DoesNotContain("sound:", Run("tap snapshot"));
             HostDevice.NotificationVolume = 5;
             string sent = Run("back");
@@ -70,6 +71,8 @@ namespace CaldaFen.Tests
             Assert.Equal(2, photos.Count);
             using SKBitmap photo = SKBitmap.Decode(Convert.FromBase64String(photos[0]));
             Assert.Equal((480, 640), (photo.Width, photo.Height));
+            using SKBitmap unturned = SKBitmap.Decode(Convert.FromBase64String(photos[1]));
+            Assert.Equal((640, 480, SKColors.White), (unturned.Width, unturned.Height, unturned.GetPixel(2, 2)));
         }
 
         [Fact]

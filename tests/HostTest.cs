@@ -25,16 +25,18 @@ namespace CaldaFen.Tests
         protected static readonly string Updates = Directory.CreateTempSubdirectory().FullName;
         protected static readonly int WebPort = ServePages();
         static readonly UpdateServer updateServer = new UpdateServer(Updates);
+        static readonly string manifest = Android.HostDevice.Manifest;
 
         readonly StringWriter output = new StringWriter();
         readonly TextWriter console = Console.Out;
         protected readonly string Data = Directory.CreateTempSubdirectory().FullName;
         protected Host Host;
 
-        static HostTest() => HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{updateServer.Port}", true);
-
         protected HostTest()
         {
+            HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{updateServer.Port}", true);
+            Android.HostDevice.Manifest = manifest;
+            Android.HostDevice.CameraRotation = 90;
             Console.SetOut(TextWriter.Synchronized(output));
             Directory.Delete(Updates, true);
             Directory.CreateDirectory(Updates);

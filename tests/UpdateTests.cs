@@ -1,3 +1,9 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using Android;
+using CaldaFen.Classes.Droid;
 using CaldaFen.Pages;
 using Xamarin.Forms;
 using Xunit;
@@ -64,6 +70,26 @@ namespace CaldaFen.Tests
             Run("wait 1000");
 
             Assert.False(Shown<ImageButton>("updateAvailable").IsVisible);
+        }
+
+        [Fact]
+        public void ASuffixOfTheVersionNameIsLeftOutOfTheVersion()
+        {
+            HostDevice.Manifest = Path.Combine(Data, "AndroidManifest.xml");
+            File.WriteAllText(HostDevice.Manifest, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml")).Replace("\"1.0.0\"", "\"1.0.3-rc1\""));
+
+            Assert.Equal(3, new AppInfo().VersionInfo.Patch);
+        }
+
+        [Fact]
+        public void AnUnreachableServerOffersTheInstalledVersion()
+        {
+            WriteUpdate("app-updates.example/Release/Version.json", "{\"Major\":1,\"Minor\":1,\"Patch\":0,\"Build\":7}");
+            Start(server: "127.0.0.1");
+            Until(() => Shown<ImageButton>("updateAvailable").IsVisible);
+            HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:1", true);
+
+            Assert.Contains("Installed: 1.0.0 Build 1  | Latest: 1.0.0 Build 1", RunUntil("tap updateAvailable", "alert: Dortanex Scanner Update"));
         }
 
         [Fact]

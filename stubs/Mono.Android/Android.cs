@@ -23,7 +23,7 @@ namespace Android
         public static int NotificationVolume = 5;
         public static int ScreenWidth = 720, ScreenHeight = 1280;
         public static double Density = 2;
-        public static string Manifest => Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml");
+        public static string Manifest = Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml");
     }
 }
 
@@ -259,7 +259,8 @@ namespace Android.Net
 
         public static Uri Parse(string uriString) => new Uri(new System.Uri(uriString));
 
-        public string Host => uri.Host;
+        /// <summary>As on Android, null when the URI has no host (data:, blob:).</summary>
+        public string Host => uri.Host == "" ? null : uri.Host;
 
         public override string ToString() => uri.ToString();
     }

@@ -13,21 +13,21 @@ namespace CaldaFen.Pages
     public partial class CameraPage : ContentPage
     {
         /// <summary>
-        /// Draws the decoded image onto a bitmap with width and height swapped and re-encodes it as
-        /// JPEG at quality 100. Example: a 4000x3000 shot becomes 3000x4000.
+        /// Draws the decoded image turned by the rotation onto a bitmap, with width and height swapped
+        /// for a quarter turn, and re-encodes it as JPEG at quality 100. Example: a 4000x3000 shot
+        /// turned by 90 degrees becomes 3000x4000.
         /// </summary>
         public static byte[] Rotate(byte[] bytes, double rotation)
         {
             using (MemoryStream stream = new MemoryStream(bytes))
             using (SKBitmap sourceBitmap = SKBitmap.Decode(stream))
-            using (SKBitmap rotated = new SKBitmap(sourceBitmap.Height, sourceBitmap.Width))
+            using (SKBitmap rotated = Math.Abs(rotation % 180) == 90 ? new SKBitmap(sourceBitmap.Height, sourceBitmap.Width) : new SKBitmap(sourceBitmap.Width, sourceBitmap.Height))
             using (SKCanvas surface = new SKCanvas(rotated))
             {
-                // Shifting the origin to the right edge first keeps a 90 degree clockwise turn
-                // inside the swapped bitmap; other angles are not fitted by this.
-                surface.Translate(rotated.Width, 0);
+                // Turning about the centres keeps the image inside the bitmap at any quarter turn.
+                surface.Translate(rotated.Width / 2f, rotated.Height / 2f);
                 surface.RotateDegrees((float)rotation);
-                surface.DrawBitmap(sourceBitmap, 0, 0);
+                surface.DrawBitmap(sourceBitmap, -sourceBitmap.Width / 2f, -sourceBitmap.Height / 2f);
 
                 using (SKData data = rotated.Encode(SKEncodedImageFormat.Jpeg, quality: 100))
                 using (MemoryStream destStream = new MemoryStream())

@@ -18,6 +18,8 @@ namespace CaldaFen.Classes.Droid
     {
         private static readonly AppInfo appInfo = new AppInfo();
 
+        private static readonly MediaActionSound sound = new MediaActionSound();
+
         #region Public Properties
 
         /// <summary>
@@ -101,8 +103,6 @@ namespace CaldaFen.Classes.Droid
 		/// </summary>
 		public void PlayShutterSound()
 		{
-            MediaActionSound sound = new MediaActionSound();
-
             // Get the current notification volume
             Context c = Application.Context;
     		AudioManager audioManager = (AudioManager) c.GetSystemService(Context.AudioService);
@@ -163,8 +163,14 @@ namespace CaldaFen.Classes.Droid
             string channelName = SettingsPage.LoadSingleSetting("Channel", "Release");
             string channelURL = versionChannels.Find(c => c.Name.Equals(channelName))?.Version;
 
-            // Now download the version manifest for that channel, if the server still lists it
-            string versionManifest = channelURL == null ? null : await DownloadFileAsString(channelURL);
+            // Now download the version manifest for that channel, if the server still lists it; it
+            // stays null if the server can't be reached
+            string versionManifest = null;
+            try
+            {
+                versionManifest = channelURL == null ? null : await DownloadFileAsString(channelURL);
+            }
+            catch (Exception) { }
 
             // Return it, if the version info download succeeded
             if (!String.IsNullOrEmpty(versionManifest))

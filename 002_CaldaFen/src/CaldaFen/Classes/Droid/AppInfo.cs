@@ -5,6 +5,7 @@ using CaldaFen;
 using Android.Content;
 using Android.App;
 using CaldaFen.Interfaces;
+using System.Linq;
 
 namespace CaldaFen.Classes.Droid
 {
@@ -34,12 +35,12 @@ namespace CaldaFen.Classes.Droid
             get { 
 				string[] VersionChunks = _appInfo.VersionName.Trim().Split('.');
 
-				int FirstIndexOfNonDigit = VersionChunks[2].LastIndexOfAny("0123456789".ToCharArray());
+				int FirstIndexOfNonDigit = VersionChunks[2].TakeWhile(char.IsDigit).Count();
 
                 return new VersionInfo { 
 					Major = long.Parse(VersionChunks[0]),
 					Minor = long.Parse(VersionChunks[1]),
-					Patch = long.Parse(VersionChunks[2].Substring(0, FirstIndexOfNonDigit + 1)),
+					Patch = long.Parse(VersionChunks[2].Substring(0, FirstIndexOfNonDigit)),
 					Build = PackageInfoCompat.GetLongVersionCode(_appInfo),
 					Channel = "",
 				};

@@ -14,7 +14,7 @@ namespace CaldaFen.Classes.Droid
 
         public override WebResourceResponse ShouldInterceptRequest(WebView view, IWebResourceRequest request)
         {
-            if (request.Url.Host.Equals(SettingsPage.LoadSingleSetting("Server", ""), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(request.Url.Host, SettingsPage.LoadSingleSetting("Server", ""), StringComparison.OrdinalIgnoreCase))
                 return null;
 
             return new WebResourceResponse("text/html", "utf-8", 403, "Browsing to external hosts is forbidden", null, null);
@@ -22,7 +22,7 @@ namespace CaldaFen.Classes.Droid
 
         public override bool ShouldOverrideUrlLoading(WebView view, IWebResourceRequest request)
         {
-            return (!request.Url.Host.Equals(SettingsPage.LoadSingleSetting("Server", ""), StringComparison.OrdinalIgnoreCase));
+            return (!string.Equals(request.Url.Host, SettingsPage.LoadSingleSetting("Server", ""), StringComparison.OrdinalIgnoreCase));
         }
     }
 }
