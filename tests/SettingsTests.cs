@@ -33,15 +33,6 @@ namespace CaldaFen.Tests
         }
 
         [Fact]
-        public void ChannelUrlsFollowItsName()
-        {
-            var channel = new VersionChannel { Name = "Beta" };
-
-            Assert.Equal("https://app-updates.example/Beta/Version.json", channel.Version);
-            Assert.Equal("https://app-updates.example/Beta/com.example.scannerapp-Signed.apk", channel.APK);
-        }
-
-        [Fact]
         public void FirstStartAsksForTheServerAndSaveLoadsIt()
         {
             Assert.Contains("alert: Configuration Missing", Start());

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -75,8 +74,9 @@ namespace CaldaFen.Tests
         [Fact]
         public void ASuffixOfTheVersionNameIsLeftOutOfTheVersion()
         {
+            string manifest = File.ReadAllText(HostDevice.Manifest);
             HostDevice.Manifest = Path.Combine(Data, "AndroidManifest.xml");
-            File.WriteAllText(HostDevice.Manifest, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml")).Replace("\"1.0.0\"", "\"1.0.3-rc1\""));
+            File.WriteAllText(HostDevice.Manifest, manifest.Replace("\"1.0.0\"", "\"1.0.3-rc1\""));
 
             Assert.Equal(3, new AppInfo().VersionInfo.Patch);
         }
