@@ -29,7 +29,7 @@ namespace CaldaFen
         /// <summary>
         /// Root page, not top page, gets scans; a failed cast here leaves null and throws.
         /// </summary>
-        public void HardwareScanEvent(string codeType, string codeValue, int c)
+        public void HardwareScanEvent(string codeType, string codeValue, int codeLength)
         {
             // let the hardware scan handler process the code
             ((MainPage as NavigationPage).RootPage as IScanResponseHandler).ProcessScannerResult(codeType, codeValue);

@@ -23,8 +23,8 @@ namespace CaldaFen.Pages {
 
         Task updateCheck = null;
         CancellationTokenSource appearCanceller = null;
-        Task task = null;
-        CancellationTokenSource canceller = null;
+        Task spinner = null;
+        CancellationTokenSource spinnerCanceller = null;
 
         public BrowserPage() {
             InitializeComponent();
@@ -221,11 +221,11 @@ try {{
             footerLabel.Text = $"Navigating to '{e.Url}'";
             // The spinner loop runs once per navigation; repeated Navigating events reuse the
             // running task until Navigated cancels it.
-            if (canceller == null)
-                canceller = new CancellationTokenSource();
-            if (task == null) {
-                CancellationToken token = canceller.Token;
-                task = Task.Run(async () => {
+            if (spinnerCanceller == null)
+                spinnerCanceller = new CancellationTokenSource();
+            if (spinner == null) {
+                CancellationToken token = spinnerCanceller.Token;
+                spinner = Task.Run(async () => {
                     while (!token.IsCancellationRequested) {
                         Device.BeginInvokeOnMainThread(() => {
                             double rotation = reloadButton.Rotation + 1;
@@ -253,12 +253,12 @@ try {
             footerLabel.Text = "Done";
             // Navigated cancels the spinner; the reset to zero is queued on the main thread so it
             // follows any rotation updates the loop already queued.
-            if (canceller != null) {
-                canceller.Cancel();
-                canceller.Dispose();
+            if (spinnerCanceller != null) {
+                spinnerCanceller.Cancel();
+                spinnerCanceller.Dispose();
 
-                canceller = null;
-                task = null;
+                spinnerCanceller = null;
+                spinner = null;
             }
             Device.BeginInvokeOnMainThread(() => {
                 reloadButton.Rotation = 0;

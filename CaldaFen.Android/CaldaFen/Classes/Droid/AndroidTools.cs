@@ -104,8 +104,8 @@ namespace CaldaFen.Classes.Droid
 		public void PlayShutterSound()
 		{
             // Get the current notification volume
-            Context c = Application.Context;
-    		AudioManager audioManager = (AudioManager) c.GetSystemService(Context.AudioService);
+            Context context = Application.Context;
+    		AudioManager audioManager = (AudioManager) context.GetSystemService(Context.AudioService);
 
             int volume = audioManager.GetStreamVolume(Android.Media.Stream.Notification);
 

@@ -11,29 +11,29 @@ namespace CaldaFen.Classes.Droid
 {
 	public class AppInfo : IAppInfo
 	{
-		private PackageInfo _appInfo;
+		private PackageInfo _packageInfo;
 
 		public AppInfo()
         {
 			Context context = Android.App.Application.Context;
 
-			_appInfo = context.PackageManager.GetPackageInfo(context.PackageName, 0);
+			_packageInfo = context.PackageManager.GetPackageInfo(context.PackageName, 0);
 		}
 
 		public string BuildNumber
 		{
-			get { return PackageInfoCompat.GetLongVersionCode(_appInfo).ToString(); }
+			get { return PackageInfoCompat.GetLongVersionCode(_packageInfo).ToString(); }
 		}
 
 		public string VersionNumber
 		{
-			get { return _appInfo.VersionName;  }
+			get { return _packageInfo.VersionName;  }
 		}
 
         public VersionInfo VersionInfo
         {
             get { 
-				string[] VersionChunks = _appInfo.VersionName.Trim().Split('.');
+				string[] VersionChunks = _packageInfo.VersionName.Trim().Split('.');
 
 				int FirstIndexOfNonDigit = VersionChunks[2].TakeWhile(char.IsDigit).Count();
 
@@ -41,7 +41,7 @@ namespace CaldaFen.Classes.Droid
 					Major = long.Parse(VersionChunks[0]),
 					Minor = long.Parse(VersionChunks[1]),
 					Patch = long.Parse(VersionChunks[2].Substring(0, FirstIndexOfNonDigit)),
-					Build = PackageInfoCompat.GetLongVersionCode(_appInfo),
+					Build = PackageInfoCompat.GetLongVersionCode(_packageInfo),
 					Channel = "",
 				};
 			}
