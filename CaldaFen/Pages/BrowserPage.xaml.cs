@@ -3,7 +3,6 @@ using CaldaFen.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -166,9 +165,7 @@ try {{
             if (image == null)
                 return "";
 
-            using (MemoryStream ms = new MemoryStream(image)) {
-                return Convert.ToBase64String(ms.ToArray());
-            }
+            return Convert.ToBase64String(image);
         }
 
         private async void WebView_Navigating(object sender, WebNavigatingEventArgs e) {

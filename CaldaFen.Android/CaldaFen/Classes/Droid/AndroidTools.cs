@@ -218,7 +218,7 @@ namespace CaldaFen.Classes.Droid
                     ChannelGuestsContainer guestsContainer = JsonConvert.DeserializeObject<ChannelGuestsContainer>(sFullGuestList) ?? new ChannelGuestsContainer();
 
                     // Locate any guest entry associated with this device
-                    privateChannels = guestsContainer.Guests.Where(guest => guest.Members.Contains(deviceID.ToString())).Select(guest => guest.Channels.ToList()).SelectMany(c => c).Distinct().ToList();
+                    privateChannels = guestsContainer.Guests.Where(guest => guest.Members.Contains(deviceID)).Select(guest => guest.Channels.ToList()).SelectMany(c => c).Distinct().ToList();
                 }
                 catch (Exception) { }
             }
